@@ -82,7 +82,11 @@ namespace drariVo.Tools
 		{
 			get
 			{
-				return new DirectoryInfo(GetFolderPath(Destination));
+				string destinationPath = GetFolderPath(Destination);
+				if (destinationPath == "\\")
+					destinationPath = Directory.GetCurrentDirectory();
+
+				return new DirectoryInfo(destinationPath);
 			}
 		}
 		static string DestinationFiles
@@ -225,11 +229,11 @@ namespace drariVo.Tools
 			DateTime startTime = DateTime.Now;
 			CopyFolder(SourceFolder);
 			TimeSpan elapsedTime = DateTime.Now - startTime;
-			// The fields are not zero-padded, so 1 minute 5 seconds 7 ms prints as "0:1:5.7".
+			// Only the milliseconds are zero-padded, so 1 minute 5 seconds 7 ms prints as "0:1:5.007".
 			string strElapsed = elapsedTime.Hours.ToString()+":"+
 				elapsedTime.Minutes.ToString()+":"+
 				elapsedTime.Seconds.ToString()+"."+
-				elapsedTime.Milliseconds.ToString();
+				elapsedTime.Milliseconds.ToString("000");
 
 			Console.WriteLine();
 			if (MoveFiles)
@@ -462,6 +466,10 @@ namespace drariVo.Tools
 				if (actTaken != ActionTaken.Skipped&&Stream1.Position==lngLength)
 					actTaken = ActionTaken.Skipped;
 
+				// OpenWrite keeps the old length, so an overwrite drops the old bytes first.
+				if (actTaken == ActionTaken.Overwritten)
+					Stream2.SetLength(0);
+
 				while (actTaken != ActionTaken.Skipped && Stream1.Position != lngLength)
 				{
 					lngPos = Stream1.Position;
@@ -485,9 +493,8 @@ namespace drariVo.Tools
 				}
 				Stream1.Close();
 				
-				// The source is deleted even when the file was skipped, because this runs for
-				// every path that reaches it without an exception.
-				if (MoveFiles)
+				// The source is deleted unless the prompt was answered No.
+				if (MoveFiles && copyAction != CopyAction.None)
 				{
 					copyAction = CopyAction.Move;
 					Source.Refresh();
