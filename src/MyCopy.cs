@@ -139,10 +139,11 @@ namespace drariVo.Tools
 		{
 			get 
 			{
+				// With no destination the files go to the current folder, as a bare name does.
 				if (strArgs.Length>1)
 					return(strArgs[1]);
 				else
-					return null;
+					return "";
 			}
 		}
 		static int BufferSize
@@ -385,7 +386,9 @@ namespace drariVo.Tools
 				DirectoryInfo[] Folders = Source.GetDirectories();
 				foreach (DirectoryInfo directory in Folders)
 				{
-					CopyFolder(directory);
+					// A destination inside the source is not copied into itself again and again.
+					if (directory.FullName != DestinationFolder.FullName.TrimEnd(Path.DirectorySeparatorChar))
+						CopyFolder(directory);
 				}
 			}
 		}
@@ -394,7 +397,7 @@ namespace drariVo.Tools
 			FileStream Stream1=null, Stream2=null;
 			long lngLength = Source.Length;
 			long lngPos = 0;
-			int iBufferSize = BufferSize;
+			int iBufferSize = 0;
 			int iLastPercentage = 0;
 			int iPercentage = 0;
 			ActionTaken actTaken = ActionTaken.None;
@@ -404,6 +407,9 @@ namespace drariVo.Tools
 
 			try
 			{
+				// A non-numeric -B value throws here, so each file is reported as failed.
+				iBufferSize = BufferSize;
+
 				// The destination is opened before its Exists and Length are checked; OpenWrite
 				// creates a missing file, and the earlier FileInfo values still describe the file
 				// as it was before opening.
@@ -462,13 +468,14 @@ namespace drariVo.Tools
 					}
 				}
 
+				// OpenWrite keeps the old length, so an overwrite drops the old bytes first,
+				// even for an empty source.
+				if (actTaken == ActionTaken.Overwritten)
+					Stream2.SetLength(0);
+
 				// Skip 0 byte files
 				if (actTaken != ActionTaken.Skipped&&Stream1.Position==lngLength)
 					actTaken = ActionTaken.Skipped;
-
-				// OpenWrite keeps the old length, so an overwrite drops the old bytes first.
-				if (actTaken == ActionTaken.Overwritten)
-					Stream2.SetLength(0);
 
 				while (actTaken != ActionTaken.Skipped && Stream1.Position != lngLength)
 				{

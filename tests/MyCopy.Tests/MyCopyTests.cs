@@ -99,6 +99,9 @@ namespace drariVo.Tools.Tests
 			Run("", "*.txt", ".\\c");
 			Assert.Equal("here\n", Read("c/x.txt"));
 			Assert.Equal("here\n", Read("c/y.txt"));
+
+			Assert.Contains("1 file(s) copied.", Run("", ".\\a\\y.dat"));
+			Assert.Equal("other\n", Read("y.dat"));
 		}
 
 		[Fact]
@@ -114,6 +117,12 @@ namespace drariVo.Tools.Tests
 			Assert.Contains("2 file(s) copied.", Run("", ".\\a\\*.txt", ".\\b", "/D"));
 			Assert.Equal("top", Read("b/x.txt"));
 			Assert.Equal("deep", Read("b/sub/deep/z.txt"));
+
+			// A destination inside the source is not copied into itself.
+			Directory.CreateDirectory(PathOf("a/copy"));
+			Assert.Contains("2 file(s) copied.", Run("", ".\\a\\*.txt", ".\\a\\copy", "-D"));
+			Assert.Equal("deep", Read("a/copy/sub/deep/z.txt"));
+			Assert.False(Directory.Exists(PathOf("a/copy/copy")));
 		}
 
 		[Fact]
@@ -157,16 +166,19 @@ namespace drariVo.Tools.Tests
 		[Theory]
 		[InlineData("", "-O")]
 		[InlineData("", "-S")] // no switch but the summary
-		[InlineData("y\n", "-P")]
+		[InlineData("y\ny\n", "-P")]
 		public void OverwriteReplacesLongerDestination(string strInput, string strSwitch)
 		{
 			Write("a/x.txt", "hello\n");
 			Write("b/x.txt", new string('A', 20));
+			Write("a/empty.txt", "");
+			Write("b/empty.txt", "old");
 
-			string strOutput = Run(strInput, ".\\a\\x.txt", ".\\b", strSwitch, "-S");
+			string strOutput = Run(strInput, ".\\a\\*.txt", ".\\b", strSwitch, "-S");
 			Assert.Contains("Overwritten.", strOutput);
 			Assert.Contains("1 file(s) overwritten.", strOutput);
 			Assert.Equal("hello\n", Read("b/x.txt"));
+			Assert.Equal("", Read("b/empty.txt"));
 		}
 
 		[Fact]
