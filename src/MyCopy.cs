@@ -382,7 +382,6 @@ namespace drariVo.Tools
 		
 			if (RecursiveFolders)
 			{
-				string strPath = SourceFolder.ToString();
 				DirectoryInfo[] Folders = Source.GetDirectories();
 				foreach (DirectoryInfo directory in Folders)
 				{
@@ -414,7 +413,7 @@ namespace drariVo.Tools
 				// creates a missing file, and the earlier FileInfo values still describe the file
 				// as it was before opening.
 				Stream1 = Source.OpenRead();
-				Stream2 = Destination.OpenWrite();;
+				Stream2 = Destination.OpenWrite();
 
 				if (Destination.Exists)
 				{
