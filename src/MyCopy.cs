@@ -489,8 +489,7 @@ namespace drariVo.Tools
 					// The percentage is taken from the position before the chunk and scaled to
 					// tenths, so at most about ten dots print per file; 65536 of 100000 gives
 					// 6.5536, which rounds to 7.
-					decimal dc = (Convert.ToDecimal(lngPos)/Convert.ToDecimal(lngLength))*10;
-					iPercentage = Convert.ToInt32(dc);
+					iPercentage = Convert.ToInt32((Convert.ToDecimal(lngPos)/Convert.ToDecimal(lngLength))*10);
 					if (iPercentage != iLastPercentage)
 					{
 						Console.Write('.');
