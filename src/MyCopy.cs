@@ -393,7 +393,7 @@ namespace drariVo.Tools
 		}
 		static void CopyFile(FileInfo Source, FileInfo Destination)
 		{
-			FileStream Stream1=null, Stream2=null;
+			FileStream SourceStream=null, DestinationStream=null;
 			long lngLength = Source.Length;
 			long lngPos = 0;
 			int iBufferSize = 0;
@@ -412,8 +412,8 @@ namespace drariVo.Tools
 				// The destination is opened before its Exists and Length are checked; OpenWrite
 				// creates a missing file, and the earlier FileInfo values still describe the file
 				// as it was before opening.
-				Stream1 = Source.OpenRead();
-				Stream2 = Destination.OpenWrite();
+				SourceStream = Source.OpenRead();
+				DestinationStream = Destination.OpenWrite();
 
 				if (Destination.Exists)
 				{
@@ -425,8 +425,8 @@ namespace drariVo.Tools
 							// Resuming seeks both streams to the existing destination length, so
 							// the bytes already there are kept and copying continues from that
 							// offset in the source.
-							Stream1.Position = Destination.Length;
-							Stream2.Position = Destination.Length;
+							SourceStream.Position = Destination.Length;
+							DestinationStream.Position = Destination.Length;
 						}
 						else if (Overwrite)
 							actTaken = ActionTaken.Overwritten;
@@ -450,8 +450,8 @@ namespace drariVo.Tools
 							{
 								case 'R':
 									actTaken = ActionTaken.Resumed;
-									Stream1.Position = Destination.Length;
-									Stream2.Position = Destination.Length;
+									SourceStream.Position = Destination.Length;
+									DestinationStream.Position = Destination.Length;
 									break;
 								case 'N':
 									actTaken = ActionTaken.Skipped;
@@ -470,21 +470,21 @@ namespace drariVo.Tools
 				// OpenWrite keeps the old length, so an overwrite drops the old bytes first,
 				// even for an empty source.
 				if (actTaken == ActionTaken.Overwritten)
-					Stream2.SetLength(0);
+					DestinationStream.SetLength(0);
 
 				// Skip 0 byte files
-				if (actTaken != ActionTaken.Skipped&&Stream1.Position==lngLength)
+				if (actTaken != ActionTaken.Skipped&&SourceStream.Position==lngLength)
 					actTaken = ActionTaken.Skipped;
 
-				while (actTaken != ActionTaken.Skipped && Stream1.Position != lngLength)
+				while (actTaken != ActionTaken.Skipped && SourceStream.Position != lngLength)
 				{
-					lngPos = Stream1.Position;
+					lngPos = SourceStream.Position;
 					// The last chunk is trimmed to the bytes left, e.g. 100000 bytes with a 32768
 					// buffer gives chunks of 32768, 32768, 32768 and 1696.
 					if (lngLength-lngPos < iBufferSize)
 						iBufferSize = Convert.ToInt32(lngLength-lngPos);
 
-					CopyStream(ref Stream1, ref Stream2, iBufferSize);
+					CopyStream(ref SourceStream, ref DestinationStream, iBufferSize);
 
 					// The percentage is taken from the position before the chunk and scaled to
 					// tenths, so at most about ten dots print per file; 65536 of 100000 gives
@@ -496,7 +496,7 @@ namespace drariVo.Tools
 						iLastPercentage = iPercentage;
 					}
 				}
-				Stream1.Close();
+				SourceStream.Close();
 				
 				// The source is deleted unless the prompt was answered No.
 				if (MoveFiles && copyAction != CopyAction.None)
@@ -545,14 +545,14 @@ namespace drariVo.Tools
 			}
 			finally
 			{
-				// Stream1 may already be closed after a successful loop, so CanRead guards against
+				// SourceStream may already be closed after a successful loop, so CanRead guards against
 				// a second Close.
-				if (Stream1!=null)
-					if (Stream1.CanRead)
-						Stream1.Close();
+				if (SourceStream!=null)
+					if (SourceStream.CanRead)
+						SourceStream.Close();
 				
-				if (Stream2!=null)
-					Stream2.Close();
+				if (DestinationStream!=null)
+					DestinationStream.Close();
 
 				// Show what was done for this file...
 				switch (copyAction)
